@@ -1,0 +1,74 @@
+using System;
+using System.IO;
+using System.Xml;
+using System.Xml.Schema;
+using System.Xml.Serialization;
+using Funcoes;
+using Xunit;
+
+namespace plugin_abase.Testes
+{
+    public class PluginTestes : Dados
+    {
+        // A loopback address where nothing listens: any call to the service would fail.
+        private const string SEM_SERVICO = "http://127.0.0.1:9/webservice/nfsews.asmx";
+
+        [Fact]
+        public void ConsultarNfseRespondeQueAFaixaNaoEstaImplementada()
+        {
+            string resposta = null;
+            plugin.BeltaroConsultarNfse(new nfsetipos.BeltaroConsultarNfseEnvio(), SEM_SERVICO, null, ref resposta);
+
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml(resposta);
+            Assert.Equal("ConsultarNfseFaixaResposta", doc.DocumentElement.LocalName);
+            Assert.Equal("http://www.abrasf.org.br/nfse.xsd", doc.DocumentElement.NamespaceURI);
+            Assert.Contains("ConsultarNfseFaixa", doc.GetElementsByTagName("Mensagem")[0].InnerText);
+        }
+
+        [Fact]
+        public void ConsultarLoteSemPontoRespondeDoArquivoSemChamarOServico()
+        {
+            Directory.CreateDirectory("lotes");
+            File.WriteAllLines(Path.Combine("lotes", CNPJ + ".4711"), new[] { "77", "ABC123", "2026-12-01T10:00:00", "A", "1" });
+
+            string resposta = null;
+            plugin.BeltaroConsultarLoteRps(ConsultaLote("4711"), SEM_SERVICO, null, ref resposta);
+
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml(resposta);
+            Assert.Equal("4", doc.GetElementsByTagName("Situacao")[0].InnerText);
+            Assert.Equal("77", doc.GetElementsByTagName("Numero")[0].InnerText);
+            Assert.Equal("ABC123", doc.GetElementsByTagName("CodigoVerificacao")[0].InnerText);
+            Assert.Equal("A", doc.GetElementsByTagName("Serie")[0].InnerText);
+        }
+
+        [Fact]
+        public void RetornaNumeroNfseCortaPrefixoLongoZerosEVazio()
+        {
+            Assert.Equal("123", plugin.retornaNumeroNfse("202400000123"));
+            Assert.Equal("45", plugin.retornaNumeroNfse("000045"));
+            Assert.Equal("0", plugin.retornaNumeroNfse(""));
+        }
+
+        private XmlDocument Serializa(nfsetipos.BeltaroEnviarLoteRpsEnvio envio)
+        {
+            StringWriter texto = new StringWriter();
+            new XmlSerializer(typeof(nfse_abase.EnviarLoteRpsEnvio)).Serialize(texto, plugin.ConverteEnviarLoteRpsEnvio(envio.EnviarLoteRpsEnvio, envio));
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml(texto.ToString());
+            return doc;
+        }
+
+        [Fact]
+        public void LoteConvertidoValidaPeloEsquemaESemCampoObrigatorioERecusado()
+        {
+            ValidadorXml.ValidaXML("http://nfse.abase.com.br/nfse.xsd", "nfse_abase.xsd", Serializa(Lote("1", "10", "11")));
+
+            nfsetipos.BeltaroEnviarLoteRpsEnvio envio = Lote("1", "10");
+            envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.Discriminacao = null;
+            XmlSchemaValidationException erro = Assert.Throws<XmlSchemaValidationException>(() => ValidadorXml.ValidaXML("http://nfse.abase.com.br/nfse.xsd", "nfse_abase.xsd", Serializa(envio)));
+            Assert.Contains("Discriminacao", erro.Message);
+        }
+    }
+}
