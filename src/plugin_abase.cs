@@ -61,6 +61,11 @@ namespace plugins
             return caminho;
         }
 
+        static plugin_abase()
+        {
+            System.Net.ServicePointManager.ServerCertificateValidationCallback += ValidaCertificado;
+        }
+
         private static bool ValidaCertificado(
             object sender,
             X509Certificate certificate,
@@ -340,7 +345,7 @@ namespace plugins
                     resposta = "<EnviarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">\n"
                           + "<NumeroLote>" + envio.EnviarLoteRpsEnvio.LoteRps.NumeroLote + "</NumeroLote>\n"
                           + "<DataRecebimento>" + envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.DataEmissao.ToString("yyyy-MM-ddTHH:mm:ss") + "</DataRecebimento>\n"
-                          + "<Protocolo>" + envio.ComplementoRps[0].IdentificacaoRps.Serie + "." + envio.ComplementoRps[0].IdentificacaoRps.Numero + "</Protocolo>\n"
+                          + "<Protocolo>" + envio.ComplementoRps[0].IdentificacaoRps.Numero + "." + envio.ComplementoRps[0].IdentificacaoRps.Serie + "</Protocolo>\n"
                           + "</EnviarLoteRpsResposta>";
                 }
                 else

@@ -1,6 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
+using System.Xml;
 using nfsetipos;
 using Xunit;
 
@@ -29,6 +33,25 @@ namespace plugin_abase.Testes
         public virtual void Dispose()
         {
             Directory.SetCurrentDirectory(pastaAnterior);
+        }
+
+        protected static XmlDocument Xml(string texto)
+        {
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml(texto);
+            return doc;
+        }
+
+        /// <summary>The text of the first element with that local name, or null.</summary>
+        protected static string Texto(XmlDocument doc, string nome)
+        {
+            XmlNode no = doc.GetElementsByTagName(nome, "*")[0];
+            return no == null ? null : no.InnerText;
+        }
+
+        protected static X509Certificate2 Certificado()
+        {
+            return new X509Certificate2(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "certificado_teste.pfx"), "teste");
         }
 
         protected static tcIdentificacaoPrestador Prestador()
@@ -94,9 +117,50 @@ namespace plugin_abase.Testes
             };
         }
 
+        protected static BeltaroConsultarNfseRpsEnvio ConsultaRps(string numero)
+        {
+            return new BeltaroConsultarNfseRpsEnvio { Ambiente = 2, Credenciais = Credenciais(), ConsultarNfseRpsEnvio = new ConsultarNfseRpsEnvio { Prestador = Prestador(), IdentificacaoRps = IdentificacaoRps(numero) } };
+        }
+
+        protected static BeltaroCancelarNfseEnvio Cancelamento(string numeroNfse)
+        {
+            tcIdentificacaoNfse nfse = new tcIdentificacaoNfse { Numero = numeroNfse, CpfCnpj = Prestador().CpfCnpj, InscricaoMunicipal = INSCRICAO, CodigoMunicipio = 4205407 };
+            return new BeltaroCancelarNfseEnvio { Ambiente = 2, Credenciais = Credenciais(), CancelarNfseEnvio = new CancelarNfseEnvio { Pedido = new tcPedidoCancelamento { InfPedidoCancelamento = new tcInfPedidoCancelamento { Id = "canc" + numeroNfse, IdentificacaoNfse = nfse, CodigoCancelamento = 2 } } } };
+        }
+
         protected static BeltaroConsultarLoteRpsEnvio ConsultaLote(string protocolo)
         {
             return new BeltaroConsultarLoteRpsEnvio { Ambiente = 2, Credenciais = Credenciais(), ConsultarLoteRpsEnvio = new ConsultarLoteRpsEnvio { Prestador = Prestador(), Protocolo = protocolo } };
+        }
+    }
+
+    /// <summary>
+    /// Tests that reach the service: each starts its own NFSeWS stand-in on a free loopback port.
+    /// </summary>
+    public abstract class ComServico : Dados
+    {
+        protected readonly NFSeWS.Servidor servico;
+
+        protected ComServico()
+        {
+            TcpListener livre = new TcpListener(IPAddress.Loopback, 0);
+            livre.Start();
+            int porta = ((IPEndPoint)livre.LocalEndpoint).Port;
+            livre.Stop();
+            servico = new NFSeWS.Servidor(porta);
+        }
+
+        public override void Dispose()
+        {
+            servico.Dispose();
+            base.Dispose();
+        }
+
+        protected string Envia(BeltaroEnviarLoteRpsEnvio envio)
+        {
+            string resposta = null;
+            plugin.BeltaroEnviarLoteRps(envio, servico.Url, Certificado(), ref resposta);
+            return resposta;
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Net.Security;
 using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;
@@ -69,6 +70,15 @@ namespace plugin_abase.Testes
             envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.Discriminacao = null;
             XmlSchemaValidationException erro = Assert.Throws<XmlSchemaValidationException>(() => ValidadorXml.ValidaXML("http://nfse.abase.com.br/nfse.xsd", "nfse_abase.xsd", Serializa(envio)));
             Assert.Contains("Discriminacao", erro.Message);
+        }
+
+        [Fact]
+        public void CertificadoDoServidorSoValeSemErros()
+        {
+            RemoteCertificateValidationCallback validacao = System.Net.ServicePointManager.ServerCertificateValidationCallback;
+
+            Assert.True(validacao(null, Certificado(), null, SslPolicyErrors.None));
+            Assert.False(validacao(null, Certificado(), null, SslPolicyErrors.RemoteCertificateNameMismatch));
         }
     }
 }
