@@ -146,7 +146,8 @@ namespace NFSeWS
             }
             foreach (XElement declaracao in declaracoes)
             {
-                Nota emitida = notas.FirstOrDefault(n => n.ChaveRps == ChaveRps(cpfCnpj, Rps(declaracao)));
+                string chave = ChaveRps(cpfCnpj, Rps(declaracao));
+                Nota emitida = notas.FirstOrDefault(n => n.ChaveRps == chave);
                 if (emitida != null)
                 {
                     resposta.Add(new XElement(WS + "Codigo", "L030"), new XElement(WS + "Mensagem", "RPS já convertido na NFS-e " + emitida.Numero + "."));
@@ -209,7 +210,8 @@ namespace NFSeWS
         {
             XElement identificacao = envio.Element(NFSE + "Pedido").Element(NFSE + "InfPedidoCancelamento").Element(NFSE + "IdentificacaoNfse");
             string numero = (string)identificacao.Element(NFSE + "Numero");
-            Nota nota = notas.FirstOrDefault(n => n.Numero == numero && n.CpfCnpj == CpfCnpj(identificacao));
+            string cpfCnpj = CpfCnpj(identificacao);
+            Nota nota = notas.FirstOrDefault(n => n.Numero == numero && n.CpfCnpj == cpfCnpj);
             XElement resposta = new XElement(NFSE + "CancelarNfseResposta");
             if (nota == null || nota.Cancelamento != null)
             {
