@@ -391,7 +391,7 @@ namespace plugins
         }
 
         /// <summary>
-        /// This method only logs its entry; resposta is left as the caller passed it.
+        /// Sends the lot, then queries it up to tentativas times, intervalo seconds apart, while the service has not processed it yet.
         /// </summary>
         public void BeltaroEnviarLoteRpsSincrono(
           BeltaroEnviarLoteRpsEnvio envio,
@@ -402,6 +402,37 @@ namespace plugins
           ref string resposta)
         {
             nfsecomum.Log.WriteLine(PLUGIN + " BeltaroEnviarLoteRpsSincrono " + plugin_abase.VERSAO);
+            BeltaroEnviarLoteRps(envio, url, certificado, ref resposta);
+
+            // Without a Protocolo the service refused the lot, and the send's answer lists why.
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml(resposta);
+            XmlNodeList protocolo = doc.GetElementsByTagName("Protocolo", "*");
+            if (protocolo.Count == 0)
+                return;
+
+            nfsetipos.BeltaroConsultarLoteRpsEnvio consulta = new nfsetipos.BeltaroConsultarLoteRpsEnvio();
+            consulta.Ambiente = envio.Ambiente;
+            consulta.Credenciais = envio.Credenciais;
+            consulta.ConsultarLoteRpsEnvio = new nfsetipos.ConsultarLoteRpsEnvio();
+            consulta.ConsultarLoteRpsEnvio.Prestador = new nfsetipos.tcIdentificacaoPrestador();
+            consulta.ConsultarLoteRpsEnvio.Prestador.CpfCnpj = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj;
+            consulta.ConsultarLoteRpsEnvio.Prestador.InscricaoMunicipal = envio.EnviarLoteRpsEnvio.LoteRps.InscricaoMunicipal;
+            consulta.ConsultarLoteRpsEnvio.Protocolo = protocolo[0].InnerText;
+
+            // Situacao 1 (não recebido) and 2 (não processado) mean the lot is still waiting.
+            int consultas = 0;
+            string situacao;
+            do
+            {
+                if (consultas > 0)
+                    System.Threading.Thread.Sleep(intervalo * 1000);
+                BeltaroConsultarLoteRps(consulta, url, certificado, ref resposta);
+                consultas++;
+                doc.LoadXml(resposta);
+                XmlNodeList situacoes = doc.GetElementsByTagName("Situacao", "*");
+                situacao = situacoes.Count > 0 ? situacoes[0].InnerText : "";
+            } while ((situacao == "1" || situacao == "2") && consultas < tentativas);
         }
 
         public void BeltaroConsultarLoteRps(BeltaroConsultarLoteRpsEnvio envio, string url, X509Certificate2 certificado, ref string resposta)

@@ -77,6 +77,26 @@ namespace plugin_abase.Testes
         }
 
         [Fact]
+        public void EnviarLoteSincronoDevolveOLoteProcessadoOuAsMensagensDoEnvio()
+        {
+            nfsetipos.BeltaroEnviarLoteRpsEnvio recusado = Lote("9", "30");
+            recusado.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.Valores.ValorServicos = 0m;
+            string resposta = null;
+            plugin.BeltaroEnviarLoteRpsSincrono(recusado, servico.Url, Certificado(), 2, 0, ref resposta);
+            XmlDocument doc = Xml(resposta);
+            Assert.Equal("EnviarLoteRpsResposta", doc.DocumentElement.LocalName);
+            Assert.Equal("E102", Texto(doc, "Codigo"));
+            Assert.DoesNotContain("BeltaroConsultarLoteRps", File.ReadAllText(nfsecomum.Log.ARQUIVO));
+
+            plugin.BeltaroEnviarLoteRpsSincrono(Lote("8", "20", "21"), servico.Url, Certificado(), 2, 0, ref resposta);
+            doc = Xml(resposta);
+            Assert.Equal("ConsultarLoteRpsResposta", doc.DocumentElement.LocalName);
+            Assert.Equal("4", Texto(doc, "Situacao"));
+            Assert.Equal("1", Texto(doc, "Numero"));
+            Assert.Equal("20", doc.GetElementsByTagName("Numero", ABRASF)[1].InnerText);
+        }
+
+        [Fact]
         public void ConsultarLotePeloProtocoloDoEnvioEPorUmDesconhecido()
         {
             string protocolo = Texto(Xml(Envia(Lote("7", "10"))), "Protocolo");

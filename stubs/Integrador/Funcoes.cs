@@ -18,7 +18,7 @@ namespace Funcoes
         /// <summary>
         /// Signs every element named tag with an enveloped signature whose reference is "#" plus the
         /// element's atributoId attribute, with the certificate in KeyInfo. The Signature goes right
-        /// after the element, in its parent; given tagPai, at the end of the ancestor of that name.
+        /// after the element, in its parent.
         /// </summary>
         public static void AssinaXML(X509Certificate2 certificado, string tag, string atributoId, string tagPai, ref XmlDocument doc)
         {
@@ -35,10 +35,7 @@ namespace Funcoes
                 assinador.ComputeSignature();
 
                 XmlNode assinatura = doc.ImportNode(assinador.GetXml(), true);
-                if (tagPai == null)
-                    elemento.ParentNode.InsertAfter(assinatura, elemento);
-                else
-                    elemento.SelectSingleNode("ancestor::*[local-name()='" + tagPai + "']").AppendChild(assinatura);
+                elemento.ParentNode.InsertAfter(assinatura, elemento);
             }
         }
     }
