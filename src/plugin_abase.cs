@@ -111,11 +111,11 @@ namespace plugins
             {
                 Log.WriteLine("certificado versao:" + certificado.Version);
                 Log.WriteLine("certificado expira:" + certificado.GetExpirationDateString());
-                // LoteRps is signed before the inner declarations, then the document is validated.
-                // Validation runs after signing, so the signature elements are checked against the
-                // schema too.
-                AssinadorXml.AssinaXML(certificado, "LoteRps", "Id", null, ref doc);
+                // The inner declarations are signed before LoteRps, so the lot's signature covers
+                // theirs. Validation runs after signing, so the signature elements are checked
+                // against the schema too.
                 AssinadorXml.AssinaXML(certificado, "InfDeclaracaoPrestacaoServico", "Id", null, ref doc);
+                AssinadorXml.AssinaXML(certificado, "LoteRps", "Id", null, ref doc);
             }
 
             pedidoxml = doc.OuterXml;
@@ -203,7 +203,7 @@ namespace plugins
                             }
 
                             /*caso a prefeitura devolva mais de um erro no Lote o integrador se perdia*/
-                            erros = erros + "<MensagemRetorno><Codigo>" + erroCodigo + "</Codigo><Mensagem>" + erroMensagem + "</Mensagem><Correcao>" + erroCorrecao + "</Correcao></MensagemRetorno>";
+                            erros = erros + "<MensagemRetorno><Codigo>" + erroCodigo + "</Codigo><Mensagem>" + System.Security.SecurityElement.Escape(erroMensagem) + "</Mensagem><Correcao>" + System.Security.SecurityElement.Escape(erroCorrecao) + "</Correcao></MensagemRetorno>";
                         }
                     }
                     // Errors go back in the ABRASF namespace the integrator reads, not in the
@@ -304,8 +304,8 @@ namespace plugins
                                 /*caso a prefeitura devolva mais de um erro no Lote o integrador se perdia*/
                                 FormatoListaMensagemRetorno = FormatoListaMensagemRetorno
                                     + "<MensagemRetorno><Codigo>" + erroCodigo
-                                        + "</Codigo><Mensagem>" + erroMensagem
-                                        + "</Mensagem><Correcao>" + erroCorrecao
+                                        + "</Codigo><Mensagem>" + System.Security.SecurityElement.Escape(erroMensagem)
+                                        + "</Mensagem><Correcao>" + System.Security.SecurityElement.Escape(erroCorrecao)
                                         + "</Correcao></MensagemRetorno>";
                             }
                         }
@@ -376,13 +376,17 @@ namespace plugins
 
                     if (!Directory.Exists("lotes"))
                         Directory.CreateDirectory("lotes");
-                    // This third file, "CpfCnpj.NumeroNfse", has a different layout from the one
-                    // written above: RPS number, series and type, three lines only.
+                    // This third file, "CpfCnpj.NumeroNfse", has the five lines that
+                    // BeltaroConsultarLoteRps reads for this protocol: RPS number, verification code,
+                    // emission date, series and type.
                     string nomeArquivo = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item + "." + NumeroNfse;
                     StreamWriter streamwriter = new StreamWriter(CaminhoLote(nomeArquivo));
                     // Int64.Parse drops leading zeros, so "000123" is stored as "123". A
                     // non-numeric RPS number throws here after resposta has already been set.
                     streamwriter.WriteLine(Int64.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero));
+                    nfse_abase.tcInfNfse infNfse = ((nfse_abase.GerarNfseRespostaListaNfse)gerarNfseResposta.Item).CompNfse.Nfse.InfNfse;
+                    streamwriter.WriteLine(infNfse.CodigoVerificacao);
+                    streamwriter.WriteLine(infNfse.DataEmissao.ToString("yyyy-MM-ddTHH:mm:ss"));
                     streamwriter.WriteLine(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie);
                     streamwriter.WriteLine(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Tipo);
                     streamwriter.Close();
@@ -596,7 +600,7 @@ namespace plugins
                         // each is read.
                         if (codigo.Count > 0)
                         {
-                            resposta = "<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" + "<Situacao>" + situacao[0].InnerText + "</Situacao>" + "<ListaMensagemRetorno>" + "<MensagemRetorno>" + "<Codigo>" + codigo[0].InnerText + "</Codigo>" + "<Mensagem>" + mensagem[0].InnerText + "</Mensagem>" + "<Correcao>" + correcao[0].InnerText + "</Correcao>" + "</MensagemRetorno>" + "</ListaMensagemRetorno>" + "</ConsultarLoteRpsResposta>";
+                            resposta = "<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" + "<Situacao>" + situacao[0].InnerText + "</Situacao>" + "<ListaMensagemRetorno>" + "<MensagemRetorno>" + "<Codigo>" + codigo[0].InnerText + "</Codigo>" + "<Mensagem>" + System.Security.SecurityElement.Escape(mensagem[0].InnerText) + "</Mensagem>" + "<Correcao>" + System.Security.SecurityElement.Escape(correcao[0].InnerText) + "</Correcao>" + "</MensagemRetorno>" + "</ListaMensagemRetorno>" + "</ConsultarLoteRpsResposta>";
                         }
                         else
                         {
@@ -726,8 +730,8 @@ namespace plugins
                     foreach(XmlNode val in errozM){
                         erro = erro + "<MensagemRetorno>" +
                                "<Codigo>"+val.ChildNodes.Item(0).InnerText+"</Codigo>"+
-                               "<Mensagem>"+val.ChildNodes.Item(1).InnerText+"</Mensagem>"+
-                               "<Correcao>"+val.ChildNodes.Item(2).InnerText+"</Correcao>"+
+                               "<Mensagem>"+System.Security.SecurityElement.Escape(val.ChildNodes.Item(1).InnerText)+"</Mensagem>"+
+                               "<Correcao>"+System.Security.SecurityElement.Escape(val.ChildNodes.Item(2).InnerText)+"</Correcao>"+
                                "</MensagemRetorno>"; 
                     }
                     resposta = "<ConsultarNfseRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno>"+erro+"</ListaMensagemRetorno></ConsultarNfseRpsResposta>";
@@ -854,8 +858,8 @@ namespace plugins
                             erro = erro +
                                 "<MensagemRetorno>" +
                                      "<Codigo>" + codigo[i].InnerText + "</Codigo>" +
-                                     "<Mensagem>" + mensagem[i].InnerText + "</Mensagem>" +
-                                     "<Correcao>" + (correcao[i] != null ? correcao[i].InnerText : "") + "</Correcao>" +
+                                     "<Mensagem>" + System.Security.SecurityElement.Escape(mensagem[i].InnerText) + "</Mensagem>" +
+                                     "<Correcao>" + (correcao[i] != null ? System.Security.SecurityElement.Escape(correcao[i].InnerText) : "") + "</Correcao>" +
                                  "</MensagemRetorno>";
                         }
                         Log.WriteLine("RESP "+erro);
@@ -1627,8 +1631,8 @@ namespace plugins
                 }
 
                 servDest.IssRetido = servOrigin.IssRetido;
-                servDest.ResponsavelRetencaoSpecified = servDest.ResponsavelRetencaoSpecified;
-                servDest.ResponsavelRetencao = servDest.ResponsavelRetencao;
+                servDest.ResponsavelRetencaoSpecified = servOrigin.ResponsavelRetencaoSpecified;
+                servDest.ResponsavelRetencao = servOrigin.ResponsavelRetencao;
                 servDest.ItemListaServico = servOrigin.ItemListaServico;
                 servDest.CodigoCnaeSpecified = servOrigin.CodigoCnaeSpecified;
                 servDest.CodigoCnae = servOrigin.CodigoCnae;

@@ -143,11 +143,16 @@ namespace plugin_abase.Testes
 
         protected ComServico()
         {
+            servico = new NFSeWS.Servidor(PortaLivre());
+        }
+
+        public static int PortaLivre()
+        {
             TcpListener livre = new TcpListener(IPAddress.Loopback, 0);
             livre.Start();
             int porta = ((IPEndPoint)livre.LocalEndpoint).Port;
             livre.Stop();
-            servico = new NFSeWS.Servidor(porta);
+            return porta;
         }
 
         public override void Dispose()

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Net;
 using System.Net.Security;
+using System.Text;
 using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;
@@ -42,7 +44,34 @@ namespace plugin_abase.Testes
             Assert.Equal("77", doc.GetElementsByTagName("Numero")[0].InnerText);
             Assert.Equal("ABC123", doc.GetElementsByTagName("CodigoVerificacao")[0].InnerText);
             Assert.Equal("A", doc.GetElementsByTagName("Serie")[0].InnerText);
+
+            // A service that issues the invoice directly, with no verification code: the file saved
+            // for its number is read back with the RPS's date, series and type.
+            string url = "http://127.0.0.1:" + ComServico.PortaLivre() + "/";
+            using (HttpListener servico = new HttpListener())
+            {
+                servico.Prefixes.Add(url);
+                servico.Start();
+                servico.BeginGetContext(r =>
+                {
+                    HttpListenerContext contexto = servico.EndGetContext(r);
+                    byte[] corpo = Encoding.UTF8.GetBytes(EMISSAO_DIRETA);
+                    contexto.Response.ContentType = "text/xml; charset=utf-8";
+                    contexto.Response.OutputStream.Write(corpo, 0, corpo.Length);
+                    contexto.Response.Close();
+                }, null);
+                plugin.BeltaroEnviarLoteRps(Lote("5", "10"), url, null, ref resposta);
+            }
+            plugin.BeltaroConsultarLoteRps(ConsultaLote("57"), SEM_SERVICO, null, ref resposta);
+            doc.LoadXml(resposta);
+            Assert.Equal("2026-12-14T09:30:00", doc.GetElementsByTagName("DataEmissao")[0].InnerText);
+            Assert.Equal("A", doc.GetElementsByTagName("Serie")[0].InnerText);
+            Assert.Equal("1", doc.GetElementsByTagName("Tipo")[0].InnerText);
         }
+
+        private const string EMISSAO_DIRETA = "<soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body><RecepcionarLoteRpsResponse xmlns=\"http://nfse.abase.com.br/NFSeWS\"><RecepcionarLoteRpsResult>"
+            + "<GerarNfseResposta xmlns=\"http://nfse.abase.com.br/nfse.xsd\"><ListaNfse><CompNfse><Nfse><InfNfse><Numero>57</Numero><DataEmissao>2026-12-14T09:30:00</DataEmissao></InfNfse></Nfse></CompNfse></ListaNfse></GerarNfseResposta>"
+            + "</RecepcionarLoteRpsResult></RecepcionarLoteRpsResponse></soap:Body></soap:Envelope>";
 
         [Fact]
         public void RetornaNumeroNfseCortaPrefixoLongoZerosEVazio()

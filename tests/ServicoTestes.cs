@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography.Xml;
 using System.Text.RegularExpressions;
 using System.Xml;
 using System.Xml.Schema;
@@ -32,6 +33,13 @@ namespace plugin_abase.Testes
             Assert.Equal(2, Regex.Matches(log, "<Signature xmlns=\"http://www.w3.org/2000/09/xmldsig#\">").Count);
             Assert.Contains("URI=\"#lote7\"", log);
             Assert.Contains("URI=\"#rps10\"", log);
+            XmlDocument assinado = Xml(Regex.Match(log, "ENVIO assinado\\s+(<[^\r\n]*)").Groups[1].Value);
+            foreach (XmlElement assinatura in assinado.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl))
+            {
+                SignedXml verificador = new SignedXml(assinado);
+                verificador.LoadXml(assinatura);
+                Assert.True(verificador.CheckSignature(), assinatura.OuterXml);
+            }
             Assert.True(File.Exists(Path.Combine("lotes", "A.10." + CNPJ)));
             string[] lote = File.ReadAllLines(Path.Combine("lotes", CNPJ + ".A.10"));
             Assert.Equal(new[] { "7", "A", "1" }, new[] { lote[0], lote[3], lote[4] });
