@@ -455,12 +455,12 @@ namespace plugins
                 // "123.A" gives Numero 123 and Serie A, with Tipo defaulting to 1. "123.A.2" gives
                 // Tipo 2. A protocol with nothing after the dot fails when reading the second
                 // part. A third part must fit a signed byte (-128 to 127).
-                string[] numberRPs = envio.ConsultarLoteRpsEnvio.Protocolo.Split(new char[] { '.' });
-                consRps.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero = numberRPs[0];
-                consRps.ConsultarNfseRpsEnvio.IdentificacaoRps.Serie = numberRPs[1];
-                if (numberRPs.Length > 2)
+                string[] partesRps = envio.ConsultarLoteRpsEnvio.Protocolo.Split(new char[] { '.' });
+                consRps.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero = partesRps[0];
+                consRps.ConsultarNfseRpsEnvio.IdentificacaoRps.Serie = partesRps[1];
+                if (partesRps.Length > 2)
                 {
-                    consRps.ConsultarNfseRpsEnvio.IdentificacaoRps.Tipo = SByte.Parse(numberRPs[2]);
+                    consRps.ConsultarNfseRpsEnvio.IdentificacaoRps.Tipo = SByte.Parse(partesRps[2]);
                 }
                 else
                 {
@@ -497,19 +497,19 @@ namespace plugins
             {
                 // Looks for the file "CpfCnpj.Protocolo" that a send call saved. When it exists,
                 // the answer is built from that file and the service is not called.
-                string NumLote = envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item + "." + envio.ConsultarLoteRpsEnvio.Protocolo;
-                string arquivoLote = CaminhoLote(NumLote);
+                string nomeArquivoLote = envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item + "." + envio.ConsultarLoteRpsEnvio.Protocolo;
+                string arquivoLote = CaminhoLote(nomeArquivoLote);
                 if (File.Exists(arquivoLote))
                 {
                     // Situação S04 - Lote de RPS Processado e Nota fiscal gerada.
-                    StreamReader streamwriter = new StreamReader(arquivoLote);
+                    StreamReader streamreader = new StreamReader(arquivoLote);
                     // número da nota fiscal
-                    string numeroNota       = streamwriter.ReadLine();
-                    string codigoVerificacao= streamwriter.ReadLine();
-                    string dataEmissao      = streamwriter.ReadLine();
-                    string serierps         = streamwriter.ReadLine();
-                    string tiporps          = streamwriter.ReadLine();
-                    streamwriter.Close();
+                    string numeroNota       = streamreader.ReadLine();
+                    string codigoVerificacao= streamreader.ReadLine();
+                    string dataEmissao      = streamreader.ReadLine();
+                    string serierps         = streamreader.ReadLine();
+                    string tiporps          = streamreader.ReadLine();
+                    streamreader.Close();
 
                     // The first line of the file is placed in both the invoice Numero and the RPS
                     // Numero. The emission date fills DataEmissao, the RPS date and Competencia
