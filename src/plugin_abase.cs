@@ -998,42 +998,42 @@ namespace plugins
                 dest.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico = new nfse_abase.tcInfDeclaracaoPrestacaoServico();
 
                 nfse_abase.tcInfDeclaracaoPrestacaoServico infDest = dest.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico;
-                nfsetipos.tcInfRps infOrigin = orig.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Rps;
-                nfsetipos.tcInfDeclaracaoPrestacaoServico inforOrigin = orig.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico;
+                nfsetipos.tcInfRps rpsOrigin = orig.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Rps;
+                nfsetipos.tcInfDeclaracaoPrestacaoServico infOrigin = orig.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico;
 
                 infDest.Servico = new nfse_abase.tcDadosServico();
                 nfse_abase.tcDadosServico serviDest = infDest.Servico;
-                nfsetipos.tcDadosServico serviOrigin = inforOrigin.Servico;
+                nfsetipos.tcDadosServico serviOrigin = infOrigin.Servico;
 
                 // The declaration's Id comes from the source Rps Id, and the Rps Id is left null.
                 // The signature on InfDeclaracaoPrestacaoServico in BeltaroEnviarLoteRps then
                 // finds its Id attribute here.
-                infDest.Id = infOrigin.Id; //Identificador Rps tag<InfDeclaraçãoPrestadorServiço>
+                infDest.Id = rpsOrigin.Id; //Identificador Rps tag<InfDeclaraçãoPrestadorServiço>
                 infDest.Competencia = orig.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Competencia;
 
                 ///// Tag <Rps> /////
                 infDest.Rps = new nfse_abase.tcInfRps();
                 infDest.Rps.Id = null; //Não é usado o campo ID de Rps
                 infDest.Rps.IdentificacaoRps = new nfse_abase.tcIdentificacaoRps();
-                infDest.Rps.IdentificacaoRps.Numero = infOrigin.IdentificacaoRps.Numero;
-                infDest.Rps.IdentificacaoRps.Serie = infOrigin.IdentificacaoRps.Serie;
-                infDest.Rps.IdentificacaoRps.Tipo = infOrigin.IdentificacaoRps.Tipo;
-                infDest.Rps.DataEmissao = infOrigin.DataEmissao;
+                infDest.Rps.IdentificacaoRps.Numero = rpsOrigin.IdentificacaoRps.Numero;
+                infDest.Rps.IdentificacaoRps.Serie = rpsOrigin.IdentificacaoRps.Serie;
+                infDest.Rps.IdentificacaoRps.Tipo = rpsOrigin.IdentificacaoRps.Tipo;
+                infDest.Rps.DataEmissao = rpsOrigin.DataEmissao;
 
                 // Estão no segundo nivel mas o XML da prefeitura usa:
-                infDest.RegimeEspecialTributacaoSpecified = inforOrigin.RegimeEspecialTributacaoSpecified;
-                infDest.RegimeEspecialTributacao = inforOrigin.RegimeEspecialTributacao;
-                infDest.OptanteSimplesNacional = inforOrigin.OptanteSimplesNacional;
-                infDest.IncentivoFiscal = inforOrigin.IncentivoFiscal; 
+                infDest.RegimeEspecialTributacaoSpecified = infOrigin.RegimeEspecialTributacaoSpecified;
+                infDest.RegimeEspecialTributacao = infOrigin.RegimeEspecialTributacao;
+                infDest.OptanteSimplesNacional = infOrigin.OptanteSimplesNacional;
+                infDest.IncentivoFiscal = infOrigin.IncentivoFiscal; 
 
-                infDest.Rps.Status = infOrigin.Status;
+                infDest.Rps.Status = rpsOrigin.Status;
 
-                if (infOrigin.RpsSubstituido != null)
+                if (rpsOrigin.RpsSubstituido != null)
                 {
                     infDest.Rps.RpsSubstituido = new nfse_abase.tcIdentificacaoRps();
-                    infDest.Rps.RpsSubstituido.Numero = infOrigin.RpsSubstituido.Numero;
-                    infDest.Rps.RpsSubstituido.Serie = infOrigin.RpsSubstituido.Serie;
-                    infDest.Rps.RpsSubstituido.Tipo = infOrigin.RpsSubstituido.Tipo;
+                    infDest.Rps.RpsSubstituido.Numero = rpsOrigin.RpsSubstituido.Numero;
+                    infDest.Rps.RpsSubstituido.Serie = rpsOrigin.RpsSubstituido.Serie;
+                    infDest.Rps.RpsSubstituido.Tipo = rpsOrigin.RpsSubstituido.Tipo;
                 }
 
                 ///// Tag <Servico> /////
@@ -1137,48 +1137,48 @@ namespace plugins
                 ///// Tag Prestadro /////
                 infDest.Prestador = new nfse_abase.tcIdentificacaoPrestador();
                 infDest.Prestador.CpfCnpj = new nfse_abase.tcCpfCnpj();
-                infDest.Prestador.CpfCnpj.Item = inforOrigin.Prestador.CpfCnpj.Item;
-                infDest.Prestador.CpfCnpj.ItemElementName = (nfse_abase.ItemChoiceType)((inforOrigin.Prestador.CpfCnpj.ItemElementName == (nfsetipos.ItemChoiceType)0) ? 0 : 1);
-                infDest.Prestador.InscricaoMunicipal = inforOrigin.Prestador.InscricaoMunicipal;
+                infDest.Prestador.CpfCnpj.Item = infOrigin.Prestador.CpfCnpj.Item;
+                infDest.Prestador.CpfCnpj.ItemElementName = (nfse_abase.ItemChoiceType)((infOrigin.Prestador.CpfCnpj.ItemElementName == (nfsetipos.ItemChoiceType)0) ? 0 : 1);
+                infDest.Prestador.InscricaoMunicipal = infOrigin.Prestador.InscricaoMunicipal;
 
                 ///// Tag Tomador /////
-                if (inforOrigin.Tomador != null)
+                if (infOrigin.Tomador != null)
                 {
                     infDest.Tomador = new nfse_abase.tcDadosTomador();
 
-                    nfse_abase.tcDadosTomador toman = infDest.Tomador;
-                    nfsetipos.tcDadosTomador toma = inforOrigin.Tomador;
+                    nfse_abase.tcDadosTomador tomaDest = infDest.Tomador;
+                    nfsetipos.tcDadosTomador tomaOrigin = infOrigin.Tomador;
 
-                    if (toma.IdentificacaoTomador != null)
+                    if (tomaOrigin.IdentificacaoTomador != null)
                     {
-                        toman.IdentificacaoTomador = new nfse_abase.tcIdentificacaoTomador();
-                        if (toma.IdentificacaoTomador.CpfCnpj != null)
+                        tomaDest.IdentificacaoTomador = new nfse_abase.tcIdentificacaoTomador();
+                        if (tomaOrigin.IdentificacaoTomador.CpfCnpj != null)
                         {
-                            toman.IdentificacaoTomador.CpfCnpj = new nfse_abase.tcCpfCnpj();
-                            toman.IdentificacaoTomador.CpfCnpj.ItemElementName = (nfse_abase.ItemChoiceType)((toma.IdentificacaoTomador.CpfCnpj.ItemElementName == (nfsetipos.ItemChoiceType)0) ? 0 : 1);
-                            toman.IdentificacaoTomador.CpfCnpj.Item = toma.IdentificacaoTomador.CpfCnpj.Item;
+                            tomaDest.IdentificacaoTomador.CpfCnpj = new nfse_abase.tcCpfCnpj();
+                            tomaDest.IdentificacaoTomador.CpfCnpj.ItemElementName = (nfse_abase.ItemChoiceType)((tomaOrigin.IdentificacaoTomador.CpfCnpj.ItemElementName == (nfsetipos.ItemChoiceType)0) ? 0 : 1);
+                            tomaDest.IdentificacaoTomador.CpfCnpj.Item = tomaOrigin.IdentificacaoTomador.CpfCnpj.Item;
                         }
-                        toman.IdentificacaoTomador.InscricaoMunicipal = toma.IdentificacaoTomador.InscricaoMunicipal;
+                        tomaDest.IdentificacaoTomador.InscricaoMunicipal = tomaOrigin.IdentificacaoTomador.InscricaoMunicipal;
                     }
-                    toman.RazaoSocial = toma.RazaoSocial;
-                    if (toma.Endereco != null)
+                    tomaDest.RazaoSocial = tomaOrigin.RazaoSocial;
+                    if (tomaOrigin.Endereco != null)
                     {
-                        toman.Endereco = new nfse_abase.tcEndereco();
-                        toman.Endereco.Endereco = toma.Endereco.Endereco;
-                        toman.Endereco.Numero = toma.Endereco.Numero;
-                        toman.Endereco.Complemento = toma.Endereco.Complemento;
-                        toman.Endereco.Bairro = toma.Endereco.Bairro;
-                        toman.Endereco.CodigoMunicipioSpecified = toma.Endereco.CodigoMunicipioSpecified;
-                        toman.Endereco.CodigoMunicipio = toma.Endereco.CodigoMunicipio;
-                        toman.Endereco.Uf = toma.Endereco.Uf;
-                        toman.Endereco.Cep = toma.Endereco.Cep;
+                        tomaDest.Endereco = new nfse_abase.tcEndereco();
+                        tomaDest.Endereco.Endereco = tomaOrigin.Endereco.Endereco;
+                        tomaDest.Endereco.Numero = tomaOrigin.Endereco.Numero;
+                        tomaDest.Endereco.Complemento = tomaOrigin.Endereco.Complemento;
+                        tomaDest.Endereco.Bairro = tomaOrigin.Endereco.Bairro;
+                        tomaDest.Endereco.CodigoMunicipioSpecified = tomaOrigin.Endereco.CodigoMunicipioSpecified;
+                        tomaDest.Endereco.CodigoMunicipio = tomaOrigin.Endereco.CodigoMunicipio;
+                        tomaDest.Endereco.Uf = tomaOrigin.Endereco.Uf;
+                        tomaDest.Endereco.Cep = tomaOrigin.Endereco.Cep;
                     }
 
-                    if (toma.Contato != null)
+                    if (tomaOrigin.Contato != null)
                     {
-                        toman.Contato = new nfse_abase.tcContato();
-                        toman.Contato.Telefone = toma.Contato.Telefone;
-                        toman.Contato.Email = toma.Contato.Email;
+                        tomaDest.Contato = new nfse_abase.tcContato();
+                        tomaDest.Contato.Telefone = tomaOrigin.Contato.Telefone;
+                        tomaDest.Contato.Email = tomaOrigin.Contato.Email;
                     }
                 }
 
