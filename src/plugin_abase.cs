@@ -229,7 +229,7 @@ namespace plugins
 
                     // Only the Protocolo item is replaced by the composed value. NumeroLote and
                     // DataRecebimento pass through as the service sent them.
-                    nfsetipos.EnviarLoteRpsResposta beltaroEnviarLoteRpsResposta = ConverteEnviarLoteRpsResposta1(enviarLoteRpsResposta, protocoloRec);
+                    nfsetipos.EnviarLoteRpsResposta beltaroEnviarLoteRpsResposta = ConverteEnviarLoteRpsResposta(enviarLoteRpsResposta, protocoloRec);
 
                     stream = new MemoryStream(512000);
                     XmlSerializer linxrsSerializer = new XmlSerializer(typeof(nfsetipos.EnviarLoteRpsResposta));
@@ -357,11 +357,11 @@ namespace plugins
                     XmlSerializer rsSerializer = new XmlSerializer(typeof(nfse_abase.GerarNfseResposta));
                     nfse_abase.GerarNfseResposta gerarNfseResposta = (nfse_abase.GerarNfseResposta)rsSerializer.Deserialize(stream);
 
-                    // "?" marks "no invoice number found". ConverteEnviarLoteRpsResposta2 replaces
+                    // "?" marks "no invoice number found". ConverteGerarNfseResposta replaces
                     // it only when the answer holds CompNfse/Nfse/InfNfse. An error list leaves it
                     // as "?", so the answer is returned and no file is written.
                     NumeroNfse = "?";
-                    nfsetipos.EnviarLoteRpsResposta resp = ConverteEnviarLoteRpsResposta2(gerarNfseResposta, numeroLote, ref NumeroNfse);
+                    nfsetipos.EnviarLoteRpsResposta resp = ConverteGerarNfseResposta(gerarNfseResposta, numeroLote, ref NumeroNfse);
 
                     stream = new MemoryStream(512000);
                     XmlSerializer respSerializer = new XmlSerializer(typeof(nfsetipos.EnviarLoteRpsResposta));
@@ -1194,7 +1194,7 @@ namespace plugins
         /// composed "Numero.Serie.Tipo". Items of any other kind leave a null entry in the same
         /// position.
         /// </summary>
-        private nfsetipos.EnviarLoteRpsResposta ConverteEnviarLoteRpsResposta1(nfse_abase.EnviarLoteRpsResposta orig, string protocolo)
+        private nfsetipos.EnviarLoteRpsResposta ConverteEnviarLoteRpsResposta(nfse_abase.EnviarLoteRpsResposta orig, string protocolo)
         {
             nfsetipos.EnviarLoteRpsResposta dest = new nfsetipos.EnviarLoteRpsResposta();
 
@@ -1236,7 +1236,7 @@ namespace plugins
         /// ListaMensagemRetorno. An issued invoice gives NumeroLote, the current local time and the
         /// invoice number as the Protocolo.
         /// </summary>
-        private nfsetipos.EnviarLoteRpsResposta ConverteEnviarLoteRpsResposta2(nfse_abase.GerarNfseResposta orig, string NumeroLote, ref string NumeroNfse)
+        private nfsetipos.EnviarLoteRpsResposta ConverteGerarNfseResposta(nfse_abase.GerarNfseResposta orig, string NumeroLote, ref string NumeroNfse)
         {
             nfsetipos.EnviarLoteRpsResposta dest = new nfsetipos.EnviarLoteRpsResposta();
 
