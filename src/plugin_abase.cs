@@ -139,7 +139,7 @@ namespace plugins
             // the schema namespace lets the later XmlSerializer pass, which expects nfse_abase
             // types in NAMESPACE, read this text. This only matches when the root element is
             // written exactly like this, with no prefix.
-            respostaxml = respostaxml.Replace("<EnviarLoteRpsResposta xmlns=\"http://nfse.abase.com.br/NFSeWS\">", "<EnviarLoteRpsResposta xmlns=\"http://nfse.abase.com.br/nfse.xsd\">");
+            respostaxml = respostaxml.Replace("<EnviarLoteRpsResposta xmlns=\"http://nfse.abase.com.br/NFSeWS\">", "<EnviarLoteRpsResposta xmlns=\"" + NAMESPACE + "\">");
 
             Log.WriteLine("RESPOSTA\r\n" + respostaxml);
 
@@ -178,16 +178,15 @@ namespace plugins
                 // name, so their order and prefix do not matter.
                 if (mensagemretorno != null && mensagemretorno.Count > 0) {
 
-                    string erroLX = (string)mensagemretorno[0].FirstChild.Value;
+                    string erroLX = mensagemretorno[0].FirstChild.Value;
 
-                    XmlNodeList erroz = doc.GetElementsByTagName("MensagemRetorno", "*");
-                    Log.WriteLine("MensagemRetorno:" + erroz.Count + "|" + erroz[0].InnerText);
-                    if (erroz != null && erroz.Count > 0)
+                    Log.WriteLine("MensagemRetorno:" + mensagemretorno.Count + "|" + mensagemretorno[0].InnerText);
+                    if (mensagemretorno != null && mensagemretorno.Count > 0)
                     {
                         
-                        for (int i = 0; i < erroz.Count; i++)
+                        for (int i = 0; i < mensagemretorno.Count; i++)
                         {
-                            XmlNode erro = erroz[i];
+                            XmlNode erro = mensagemretorno[i];
                             Log.WriteLine("erro:" + erro.InnerText);
                             string erroCodigo="";
                             string erroMensagem="";
@@ -1438,8 +1437,7 @@ namespace plugins
             dest.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal = orig.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal;
             // The invoice number is normalised the same way as in the RPS query, for example
             // "202400000123" becomes "123".
-            string numeroNFSE = retornaNumeroNfse(orig.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero);
-            dest.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero = numeroNFSE;
+            dest.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero = retornaNumeroNfse(orig.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero);
             dest.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CodigoMunicipio = orig.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CodigoMunicipio;
             // Must match the check in BeltaroCancelarNfse. With "sim", CodigoCancelamento is
             // marked as specified so XmlSerializer writes it. Otherwise it is left out of the
